@@ -1,0 +1,35 @@
+using System.IO;
+using System.Text;
+
+namespace AudioReceiverServer {
+	/// <summary>
+	/// Reads big-endian XDR data from an RPC request.
+	/// </summary>
+	public class RpcRequestReader {
+		BinaryReader binaryReader;
+
+		/// <summary>
+		/// Instantiate a new RpcRequestReader to read bytes from the specified reader.
+		/// </summary>
+		/// <param name="binaryReader">the reader from which data will be read.</param>
+		public RpcRequestReader(BinaryReader binaryReader) {
+			this.binaryReader = binaryReader;
+		}
+		
+		public byte[] ReadBytes(int count) {
+			return binaryReader.ReadBytes(count);
+		}
+		
+		public string ReadString() {
+			uint length;
+			length = EndianConverter.BigEndianToUInt32(binaryReader.ReadUInt32());
+			byte[] array = binaryReader.ReadBytes((int)length);
+			string s = Encoding.ASCII.GetString(array);
+			return s;
+		}
+		
+		public uint ReadUInt32() {
+			return EndianConverter.BigEndianToUInt32(binaryReader.ReadUInt32());
+		}
+	}
+}
