@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Configuration;
 using System.Diagnostics;
 using System.Threading;
 using System.ComponentModel;
@@ -60,7 +61,10 @@ namespace AudioReceiverServer {
 		protected override void OnStart(string[] args) {
 			Trace.WriteLine("NfsService.OnStart");
 			try {
-				tarFile = new TarFile(@"C:\Program Files\Audio Receiver\receiver.arf");
+				string archivePath = ConfigurationSettings.AppSettings["receiverArchive"];
+				if (archivePath == null)
+					archivePath = @"C:\Program Files\Audio Receiver\receiver.arf";
+				tarFile = new TarFile(archivePath);
 				portMapper = new PortMapper();
 				mountDaemon = new MountDaemon(portMapper, tarFile);
 				nfsDaemon = new NfsDaemon(portMapper, tarFile);

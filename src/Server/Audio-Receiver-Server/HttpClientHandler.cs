@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -30,14 +31,14 @@ namespace AudioReceiverServer
 			public void Write(char fieldId, string fieldValue)
 			{
 				binaryWriter.Write(fieldId);
-				binaryWriter.Write(fieldValue.Length);
-				binaryWriter.Write(fieldValue);
+				binaryWriter.Write((byte)fieldValue.Length);
+				binaryWriter.Write(Encoding.ASCII.GetBytes(fieldValue));
 				bytesWritten += 2 + fieldValue.Length;
 			}
 
 			public byte[] Finish()
 			{
-				binaryWriter.Write('\u00ff');
+				binaryWriter.Write((byte)0xff);
 				binaryWriter.Flush();
 				memoryStream.Flush();
 				bytesWritten += 1;
@@ -141,6 +142,8 @@ namespace AudioReceiverServer
 				Trace.WriteLine(String.Format(
 					"{0}", e.StackTrace));
 			}
+
+			clientSocket.Close();
 		}
 
 		private void Send404(HttpResponseWriter writer, string requestUri)
@@ -188,7 +191,11 @@ namespace AudioReceiverServer
 		{
 			Trace.WriteLine("Enter HandleLayoutRequest");
 
-			string layoutRootPath = @"C:\Program Files\Audio Receiver\Layout";
+			string layoutRootPath =
+				ConfigurationSettings.AppSettings["layoutRoot"];
+			if (layoutRootPath == null)
+				layoutRootPath = @"C:\Program Files\Audio Receiver\Layout";
+			layoutRootPath = Path.GetFullPath(layoutRootPath);
 			Trace.WriteLine(String.Format(
 				"layoutRootPath = {0}", layoutRootPath));
 			string relativeLayoutPath =

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -24,7 +25,10 @@ namespace AudioReceiverServer
 
 		private IPEndPoint CreateEndPoint(int portNumber)
 		{
-			string serverHostName = Dns.GetHostName();
+			string serverHostName =
+				ConfigurationSettings.AppSettings["serverHostName"];
+			if (serverHostName == null)
+				serverHostName = Dns.GetHostName();
 			Trace.WriteLine(String.Format(
 				"serverHostName: {0}", serverHostName));
 			IPHostEntry host = Dns.Resolve(serverHostName); 
