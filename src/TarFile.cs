@@ -49,7 +49,7 @@ namespace AudioReceiverServer {
 				entry.deviceMajor = (int)ReadOctal(header, 329, 8);
 				entry.deviceMinor = (int)ReadOctal(header, 337, 8);
 				entry.dataOffset = stream.Position;
-				stream.Seek((entry.size + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE, SeekOrigin.Current);
+				stream.Seek((long)entry.Blocks * BLOCK_SIZE, SeekOrigin.Current);
 				if (entry.typeFlag == '1') {	// a hard link reads as the file it links to
 					TarFileEntryInfo target = (TarFileEntryInfo)entriesByName[Normalize(entry.linkName)];
 					entry.size = target.size;
