@@ -138,26 +138,35 @@ namespace AudioReceiverServer {
 			Trace.WriteLine(String.Format("parentHandle = {0}", parentHandle));
 			Trace.WriteLine(String.Format("cookie = {0:x}", readDirCookie));
 			Trace.WriteLine(String.Format("count = {0:x}", maxCount));
-			if (readDirCookie == 0) {	// if cookie is zero, then client wants entries from start of directory
-				TarFileEntryInfo parentInfo = tarFile.GetFileInfo(parentHandle);
-				Trace.WriteLine(String.Format("parentInfo = {0}", parentInfo.FullName));
-				TarFileEntryInfo[] infoArray = parentInfo.GetFiles();
-				replyWriter.Write(NFS_OK);
-				int cookie = 1;
-				foreach (TarFileEntryInfo info in infoArray) {
-					string childName = info.Name;
-					Trace.WriteLine(String.Format("childName = {0} ({1})", childName, info.FullName));
-					int fileId = (int)info.FileId;
-					replyWriter.Write(1);
-					replyWriter.Write(fileId);
-					replyWriter.Write(childName);
-					replyWriter.Write(cookie++);
+			// if cookie is zero, then client wants entries from start of directory;
+			// if cookie is non-zero, then client wants next set of entries, as of previous read
+			TarFileEntryInfo parentInfo = tarFile.GetFileInfo(parentHandle);
+			Trace.WriteLine(String.Format("parentInfo = {0}", parentInfo.FullName));
+			TarFileEntryInfo[] infoArray = parentInfo.GetFiles();
+			replyWriter.Write(NFS_OK);
+			int cookie = 1;
+			uint replySize = 8;	// the end of the list and eof
+			uint eof = 1;
+			foreach (TarFileEntryInfo info in infoArray) {
+				if (cookie <= readDirCookie) {	// sent in a previous read
+					cookie++;
+					continue;
 				}
-				replyWriter.Write(0);
-				replyWriter.Write(1);	// eof
-			} else {	// if cookie is non-zero, then client wants next set of entries, as of previous read
-				Trace.WriteLine("cookie wasn't zero");
+				string childName = info.Name;
+				replySize += (uint)(16 + (childName.Length + 3) / 4 * 4);
+				if (replySize > maxCount) {	// the rest goes in the next read
+					eof = 0;
+					break;
+				}
+				Trace.WriteLine(String.Format("childName = {0} ({1})", childName, info.FullName));
+				int fileId = (int)info.FileId;
+				replyWriter.Write(1);
+				replyWriter.Write(fileId);
+				replyWriter.Write(childName);
+				replyWriter.Write(cookie++);
 			}
+			replyWriter.Write(0);
+			replyWriter.Write(eof);	// eof
 		}
 		
 		private void HandleStatFsRequest(RpcRequestReader requestReader, RpcReplyWriter replyWriter) {
@@ -187,7 +196,7 @@ namespace AudioReceiverServer {
 		}
 		
 		private void WriteFileAttributes(RpcReplyWriter replyWriter, TarFileEntryInfo info) {
-			replyWriter.Write(info.IsDirectory ? 2 : 1);	// nfs file type
+			replyWriter.Write(info.IsDirectory ? NFDIR : info.IsSymbolicLink ? NFLNK : info.IsBlockSpecialDevice ? NFBLK : info.IsCharSpecialDevice ? NFCHR : NFREG);	// nfs file type
 			replyWriter.Write(info.Mode);
 			replyWriter.Write(1);			// link count
 			replyWriter.Write(0);			// uid

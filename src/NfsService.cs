@@ -82,6 +82,7 @@ namespace AudioReceiverServer {
 				discoveryService.RegisterService(NFS_GUID2, endPoint);
 			} catch (Exception e) {
 				Trace.WriteLine(String.Format("Exception in NfsService.OnStart: {0}", e.Message));
+				throw;	// the service didn't start
 			}
 		}
  

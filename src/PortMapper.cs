@@ -35,7 +35,7 @@ namespace AudioReceiverServer {
 		}
 
 		private int LookupPort(uint requestedProgram) {
-			int portNumber = (int)portDictionary[requestedProgram];
+			int portNumber = portDictionary.Contains(requestedProgram) ? (int)portDictionary[requestedProgram] : 0;	// 0: not registered
 			return portNumber;
 		}
 

@@ -51,6 +51,11 @@ namespace AudioReceiverServer {
 		private const uint PROG_MISMATCH = 2;
 		
 		/// <summary>
+		/// Procedure number is beyond our highest one.
+		/// </summary>
+		private const uint PROC_UNAVAIL = 3;
+		
+		/// <summary>
 		/// RPC version number doesn't match ours.
 		/// </summary>
 		private const uint RPC_MISMATCH = 0;
@@ -189,6 +194,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(RPC_VERSION).CopyTo(reply, 20);		// highest version we support
 			UdpClient client = new UdpClient();
 			client.Send(reply, reply.Length, remoteEndPoint);
+			client.Close();
 		}
 		
 		private void SendBadProgramReply(uint xid, IPEndPoint remoteEndPoint) {
@@ -201,6 +207,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(PROG_UNAVAIL).CopyTo(reply, 20);
 			UdpClient client = new UdpClient();
 			client.Send(reply, reply.Length, remoteEndPoint);
+			client.Close();
 		}
 		
 		private void SendProgramMismatchReply(uint xid, IPEndPoint remoteEndPoint, uint expectedVersion) {
@@ -215,6 +222,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(expectedVersion).CopyTo(reply, 28);
 			UdpClient client = new UdpClient();
 			client.Send(reply, reply.Length, remoteEndPoint);
+			client.Close();
 		}
 		
 		private void SendBadProcedureReply(uint xid, IPEndPoint remoteEndPoint) {
@@ -224,9 +232,10 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(0).CopyTo(reply, 8);
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
-			EndianConverter.GetBytes(PROG_UNAVAIL).CopyTo(reply, 20);
+			EndianConverter.GetBytes(PROC_UNAVAIL).CopyTo(reply, 20);
 			UdpClient client = new UdpClient();
 			client.Send(reply, reply.Length, remoteEndPoint);
+			client.Close();
 		}
 
 		private MemoryStream PrepareReply(uint xid) {

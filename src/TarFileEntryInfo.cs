@@ -61,6 +61,10 @@ namespace AudioReceiverServer {
 			get { return typeFlag == '5'; }
 		}
 
+		public bool IsSymbolicLink {
+			get { return typeFlag == '2'; }
+		}
+
 		public bool IsBlockSpecialDevice {
 			get { return typeFlag == '4'; }
 		}

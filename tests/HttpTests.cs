@@ -42,6 +42,17 @@ namespace AudioReceiverServer.Tests
 			Assert.Contains("\r\nContent-Type: application/octet-stream\r\n", placeholder);
 			Assert.Equal(File.ReadAllBytes(Path.Combine(layoutRoot, "placeholder")), Encoding.ASCII.GetBytes(Body(placeholder)));
 			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", Get("/layout/../receiver.arf"));
+			string sibling = Path.GetFullPath(layoutRoot) + "Sibling";
+			Directory.CreateDirectory(sibling);
+			File.WriteAllText(Path.Combine(sibling, "index"), "outside\n");
+			try
+			{
+				Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", Get("/layout/../" + Path.GetFileName(sibling) + "/index"));
+			}
+			finally
+			{
+				Directory.Delete(sibling, true);
+			}
 		}
 
 		[Fact]

@@ -84,6 +84,7 @@ namespace AudioReceiverServer.Tests
 		{
 			Assert.Equal(699u, Result(Server.Call(111, PORTMAPPER, 2, 3, Xdr(MOUNTD, 1u, 17u, 0u)), 0));
 			Assert.Equal(2049u, Result(Server.Call(111, PORTMAPPER, 2, 3, Xdr(NFSD, 2u, 17u, 0u)), 0));
+			Assert.Equal(0u, Result(Server.Call(111, PORTMAPPER, 2, 3, Xdr(100021u, 1u, 17u, 0u)), 0));	// not registered
 		}
 
 		[Fact]
@@ -149,20 +150,26 @@ namespace AudioReceiverServer.Tests
 		}
 
 		[Fact]
-		public void ReadDir_OfTheRoot_ListsEveryNameThenTheEnd()
+		public void ReadDir_OfTheRoot_ListsEveryNameThenTheEnd_InPartsAsTheCountAllows()
 		{
-			byte[] reply = Nfs(16, RootHandle(), 0u, 8192u);
-			Assert.Equal(0u, Result(reply, 0));
-			string names = "";
-			int index = 1;
-			while (Result(reply, index) == 1)
+			(string, uint) list(uint cookie, uint count)
 			{
-				int length = (int)Result(reply, index + 2);
-				names += Encoding.ASCII.GetString(reply, 24 + 4 * (index + 3), length) + " ";
-				index += 3 + (length + 3) / 4 + 1;
+				byte[] reply = Nfs(16, RootHandle(), cookie, count);
+				Assert.Equal(0u, Result(reply, 0));
+				string names = "";
+				int index = 1;
+				while (Result(reply, index) == 1)
+				{
+					int length = (int)Result(reply, index + 2);
+					names += Encoding.ASCII.GetString(reply, 24 + 4 * (index + 3), length) + " ";
+					index += 3 + (length + 3) / 4 + 1;
+				}
+				return (names, Result(reply, index + 1));
 			}
-			Assert.Equal("bin dev etc lib ", names);
-			Assert.Equal(1u, Result(reply, index + 1));
+			Assert.Equal(("bin dev etc lib ", 1u), list(0, 8192));
+			// each entry takes 20 bytes here, and the end of the list and eof 8
+			Assert.Equal(("bin dev ", 0u), list(0, 48));
+			Assert.Equal(("etc lib ", 1u), list(2, 48));
 		}
 
 		[Fact]

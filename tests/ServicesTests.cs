@@ -1,5 +1,8 @@
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using Xunit;
@@ -40,6 +43,25 @@ namespace AudioReceiverServer.Tests
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 12078));
 			foreach (ServiceBase service in server.Services)
 				Server.Start(service);
+			Assert.True(Answers());
+		}
+
+		[Fact]
+		public void NfsServiceWithoutItsArchive_FailsToStart_AndStartsWhenItIsBack()
+		{
+			ServiceBase nfs = server.Services[1];
+			Server.Stop(nfs);
+			string archive = ConfigurationManager.AppSettings["receiverArchive"];
+			File.Move(archive, archive + ".away");
+			try
+			{
+				Assert.Throws<TargetInvocationException>(() => Server.Start(nfs));
+			}
+			finally
+			{
+				File.Move(archive + ".away", archive);
+			}
+			Server.Start(nfs);
 			Assert.True(Answers());
 		}
 	}

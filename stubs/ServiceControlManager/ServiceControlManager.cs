@@ -2,6 +2,7 @@
 // service exe's Main under Mono and starts every service that Main hands to ServiceBase.Run
 // in one process, as the SCM does for services that share a process. Not part of the product.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
@@ -16,7 +17,7 @@ namespace ServiceControlManager
 	{
 		private const BindingFlags instanceFlags = BindingFlags.Instance | BindingFlags.NonPublic;
 
-		private ServiceBase[] services = new ServiceBase[0];
+		private List<ServiceBase> services = new List<ServiceBase>();
 
 		/// <summary>
 		/// Usage: ServiceControlManager.exe PATH/Service.exe
@@ -65,22 +66,30 @@ namespace ServiceControlManager
 
 		private void Run(ServiceBase[] servicesToRun)
 		{
-			services = servicesToRun;
 			MethodInfo onStart = typeof(ServiceBase).GetMethod("OnStart", instanceFlags);
-			foreach (ServiceBase service in services)
+			foreach (ServiceBase service in servicesToRun)
 			{
 				Console.WriteLine("Starting {0}", service.ServiceName);
-				onStart.Invoke(service, new object[] { new string[0] });
+				try
+				{
+					onStart.Invoke(service, new object[] { new string[0] });
+					services.Add(service);
+				}
+				catch (TargetInvocationException e)
+				{
+					// as the SCM does, it leaves a service that throws from OnStart stopped
+					Console.WriteLine("{0} could not be started: {1}", service.ServiceName, e.InnerException.Message);
+				}
 			}
 		}
 
 		/// <summary>
-		/// Stops the services in the reverse of the order they started in.
+		/// Stops the services that started, in the reverse of the order they started in.
 		/// </summary>
 		public void Stop()
 		{
 			MethodInfo onStop = typeof(ServiceBase).GetMethod("OnStop", instanceFlags);
-			for (int i = services.Length - 1; i >= 0; i--)
+			for (int i = services.Count - 1; i >= 0; i--)
 			{
 				onStop.Invoke(services[i], null);
 			}

@@ -51,10 +51,10 @@ namespace AudioReceiverServer
 			Trace.WriteLine(String.Format(
 				"{0}: Enter AsyncDaemon.Run", daemonName));
 
+			Socket socket = new Socket(AddressFamily.InterNetwork,
+				SocketType.Dgram, ProtocolType.Udp);
 			try
 			{
-				Socket socket = new Socket(AddressFamily.InterNetwork,
-					SocketType.Dgram, ProtocolType.Udp);
 				Trace.WriteLine(String.Format("{0}: AsyncDaemon: " +
 					"Bind to {1}", daemonName, localEndPoint.ToString()));
 				socket.Bind(localEndPoint);
@@ -85,6 +85,7 @@ namespace AudioReceiverServer
 			}
 			catch (Exception e)
 			{
+				socket.Close();
 				Trace.WriteLine(String.Format(
 					"{0}: AsyncDaemon.Run: caught exception", daemonName));
 				Trace.WriteLine(String.Format(

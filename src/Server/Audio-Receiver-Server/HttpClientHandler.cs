@@ -196,6 +196,8 @@ namespace AudioReceiverServer
 			if (layoutRootPath == null)
 				layoutRootPath = @"C:\Program Files\Audio Receiver\Layout";
 			layoutRootPath = Path.GetFullPath(layoutRootPath);
+			if (!layoutRootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				layoutRootPath += Path.DirectorySeparatorChar;	// so that a sibling sharing the root's name isn't inside it
 			Trace.WriteLine(String.Format(
 				"layoutRootPath = {0}", layoutRootPath));
 			string relativeLayoutPath =
