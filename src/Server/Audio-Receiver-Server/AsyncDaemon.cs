@@ -80,18 +80,19 @@ namespace AudioReceiverServer
 						break;
 					}
 				}
-
-				socket.Close();
 			}
 			catch (Exception e)
 			{
-				socket.Close();
 				Trace.WriteLine(String.Format(
 					"{0}: AsyncDaemon.Run: caught exception", daemonName));
 				Trace.WriteLine(String.Format(
 					"{0}", e.Message));
 				Trace.WriteLine(String.Format(
 					"{0}", e.StackTrace));
+			}
+			finally
+			{
+				socket.Close();
 			}
 
 			Trace.WriteLine(String.Format(
