@@ -95,7 +95,7 @@ namespace AudioReceiverServer {
 		}
 		
 		protected void IgnoreRequest(RpcRequestReader requestReader, RpcReplyWriter replyWriter) {
-			Trace.WriteLine(String.Format("IgnoreRequest"));
+			Trace.WriteLine("IgnoreRequest");
 		}
 		
 		/// <summary>
@@ -180,14 +180,14 @@ namespace AudioReceiverServer {
 				SendBadProcedureReply(rpc.xid, remoteEndPoint);
 				return false;
 			}
-			Trace.WriteLine(String.Format("SunRpcCheckPacket likes this packet."));
+			Trace.WriteLine("SunRpcCheckPacket likes this packet.");
 			return true;
 		}
 
 		private void SendBadRpcVersionReply(uint xid, IPEndPoint remoteEndPoint) {
 			byte[] reply = new byte[24];
 			EndianConverter.GetBytes(xid).CopyTo(reply, 0);		// reply to matching request id
-			EndianConverter.GetBytes(MSG_DENIED).CopyTo(reply, 4);	// this is a reply
+			EndianConverter.GetBytes(RPC_REPLY).CopyTo(reply, 4);	// this is a reply
 			EndianConverter.GetBytes(MSG_DENIED).CopyTo(reply, 8);	// request is denied
 			EndianConverter.GetBytes(RPC_MISMATCH).CopyTo(reply, 12);	// because RPC version is bad
 			EndianConverter.GetBytes(RPC_VERSION).CopyTo(reply, 16);		// lowest version we support
@@ -201,7 +201,7 @@ namespace AudioReceiverServer {
 			byte[] reply = new byte[24];
 			EndianConverter.GetBytes(xid).CopyTo(reply, 0);	// reply to matching request id
 			EndianConverter.GetBytes(RPC_REPLY).CopyTo(reply, 4);	// this is a reply
-			EndianConverter.GetBytes(0).CopyTo(reply, 8);
+			EndianConverter.GetBytes(MSG_ACCEPTED).CopyTo(reply, 8);
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
 			EndianConverter.GetBytes(PROG_UNAVAIL).CopyTo(reply, 20);
@@ -214,7 +214,7 @@ namespace AudioReceiverServer {
 			byte[] reply = new byte[32];
 			EndianConverter.GetBytes(xid).CopyTo(reply, 0);	// reply to matching request id
 			EndianConverter.GetBytes(RPC_REPLY).CopyTo(reply, 4);	// this is a reply
-			EndianConverter.GetBytes(0).CopyTo(reply, 8);
+			EndianConverter.GetBytes(MSG_ACCEPTED).CopyTo(reply, 8);
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
 			EndianConverter.GetBytes(PROG_MISMATCH).CopyTo(reply, 20);
@@ -229,7 +229,7 @@ namespace AudioReceiverServer {
 			byte[] reply = new byte[24];
 			EndianConverter.GetBytes(xid).CopyTo(reply, 0);	// reply to matching request id
 			EndianConverter.GetBytes(RPC_REPLY).CopyTo(reply, 4);	// this is a reply
-			EndianConverter.GetBytes(0).CopyTo(reply, 8);
+			EndianConverter.GetBytes(MSG_ACCEPTED).CopyTo(reply, 8);
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
 			EndianConverter.GetBytes(PROC_UNAVAIL).CopyTo(reply, 20);
@@ -243,7 +243,7 @@ namespace AudioReceiverServer {
 			RpcReplyWriter replyWriter = new RpcReplyWriter(stream);
 			replyWriter.Write(xid);			// reply to matching request id
 			replyWriter.Write(RPC_REPLY);	// this is a reply
-			replyWriter.Write(RPC_SUCCESS);	// request was accepted
+			replyWriter.Write(MSG_ACCEPTED);	// request was accepted
 			replyWriter.Write(0);	// verifier flavor
 			replyWriter.Write(0);	// verifier length
 			replyWriter.Write(RPC_SUCCESS);	// match succeeded
