@@ -50,11 +50,10 @@ namespace AudioReceiverServer
 
 		private static uint SwapUInt32(uint u)
 		{
-			uint v = (u & 0xff000000) >> 24
+			return (u & 0xff000000) >> 24
 				| (u & 0x00ff0000) >> 8
 				| (u & 0x0000ff00) << 8
 				| (u & 0x000000ff) << 24;
-			return v;
 		}
 	}
 }

@@ -135,8 +135,7 @@ namespace AudioReceiverServer
 			}
 			catch (Exception e)
 			{
-				Trace.WriteLine(String.Format(
-					"HandleClient: caught exception"));
+				Trace.WriteLine("HandleClient: caught exception");
 				Trace.WriteLine(String.Format(
 					"{0}", e.Message));
 				Trace.WriteLine(String.Format(
@@ -204,8 +203,8 @@ namespace AudioReceiverServer
 				requestUri.Substring(layoutPrefix.Length);
 			Trace.WriteLine(String.Format(
 				"relativeLayoutPath = {0}", relativeLayoutPath));
-			string layoutPath = System.IO.Path.GetFullPath(
-				System.IO.Path.Combine(
+			string layoutPath = Path.GetFullPath(
+				Path.Combine(
 				layoutRootPath, relativeLayoutPath));
 
 			Trace.WriteLine(String.Format("layoutPath = {0}", layoutPath));

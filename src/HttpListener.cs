@@ -37,8 +37,7 @@ namespace AudioReceiverServer
 				Trace.WriteLine(address.ToString());
 			}
 			IPAddress localAddress = host.AddressList[0];
-			IPEndPoint localEndPoint = new IPEndPoint(localAddress, portNumber);
-			return localEndPoint;
+			return new IPEndPoint(localAddress, portNumber);
 		}
 
 		public void Run()

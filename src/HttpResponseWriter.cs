@@ -32,8 +32,7 @@ namespace AudioReceiverServer
 
 		public void WriteLine(string format, params object[] args)
 		{
-			string formatted = String.Format(format, args);
-			WriteLine(formatted);
+			WriteLine(String.Format(format, args));
 		}
 
 		public void Write(string s)

@@ -159,9 +159,8 @@ namespace AudioReceiverServer {
 					break;
 				}
 				Trace.WriteLine(String.Format("childName = {0} ({1})", childName, info.FullName));
-				int fileId = (int)info.FileId;
 				replyWriter.Write(1);
-				replyWriter.Write(fileId);
+				replyWriter.Write(info.FileId);
 				replyWriter.Write(childName);
 				replyWriter.Write(cookie++);
 			}

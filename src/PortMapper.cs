@@ -35,8 +35,7 @@ namespace AudioReceiverServer {
 		}
 
 		private int LookupPort(uint requestedProgram) {
-			int portNumber = portDictionary.Contains(requestedProgram) ? (int)portDictionary[requestedProgram] : 0;	// 0: not registered
-			return portNumber;
+			return portDictionary.Contains(requestedProgram) ? (int)portDictionary[requestedProgram] : 0;	// 0: not registered
 		}
 
 		private void HandleGetPortRequest(RpcRequestReader requestReader, RpcReplyWriter replyWriter) {

@@ -21,12 +21,10 @@ namespace AudioReceiverServer {
 		}
 		
 		public string ReadString() {
-			uint length;
-			length = EndianConverter.BigEndianToUInt32(binaryReader.ReadUInt32());
+			uint length = EndianConverter.BigEndianToUInt32(binaryReader.ReadUInt32());
 			byte[] array = binaryReader.ReadBytes((int)length);
 			binaryReader.ReadBytes((int)((4 - length % 4) % 4));	// XDR pads the string to a multiple of four bytes
-			string s = Encoding.ASCII.GetString(array);
-			return s;
+			return Encoding.ASCII.GetString(array);
 		}
 		
 		public uint ReadUInt32() {
