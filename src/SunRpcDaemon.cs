@@ -192,9 +192,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(RPC_MISMATCH).CopyTo(reply, 12);	// because RPC version is bad
 			EndianConverter.GetBytes(RPC_VERSION).CopyTo(reply, 16);		// lowest version we support
 			EndianConverter.GetBytes(RPC_VERSION).CopyTo(reply, 20);		// highest version we support
-			UdpClient client = new UdpClient();
-			client.Send(reply, reply.Length, remoteEndPoint);
-			client.Close();
+			SendReply(reply, remoteEndPoint);
 		}
 		
 		private void SendBadProgramReply(uint xid, IPEndPoint remoteEndPoint) {
@@ -205,9 +203,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
 			EndianConverter.GetBytes(PROG_UNAVAIL).CopyTo(reply, 20);
-			UdpClient client = new UdpClient();
-			client.Send(reply, reply.Length, remoteEndPoint);
-			client.Close();
+			SendReply(reply, remoteEndPoint);
 		}
 		
 		private void SendProgramMismatchReply(uint xid, IPEndPoint remoteEndPoint, uint expectedVersion) {
@@ -220,9 +216,7 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(PROG_MISMATCH).CopyTo(reply, 20);
 			EndianConverter.GetBytes(expectedVersion).CopyTo(reply, 24);
 			EndianConverter.GetBytes(expectedVersion).CopyTo(reply, 28);
-			UdpClient client = new UdpClient();
-			client.Send(reply, reply.Length, remoteEndPoint);
-			client.Close();
+			SendReply(reply, remoteEndPoint);
 		}
 		
 		private void SendBadProcedureReply(uint xid, IPEndPoint remoteEndPoint) {
@@ -233,6 +227,13 @@ namespace AudioReceiverServer {
 			EndianConverter.GetBytes(0).CopyTo(reply, 12);
 			EndianConverter.GetBytes(0).CopyTo(reply, 16);
 			EndianConverter.GetBytes(PROC_UNAVAIL).CopyTo(reply, 20);
+			SendReply(reply, remoteEndPoint);
+		}
+
+		/// <summary>
+		/// Sends an error reply from a socket of its own, and closes that socket.
+		/// </summary>
+		private void SendReply(byte[] reply, IPEndPoint remoteEndPoint) {
 			UdpClient client = new UdpClient();
 			client.Send(reply, reply.Length, remoteEndPoint);
 			client.Close();
